@@ -31,7 +31,7 @@ internal static class InstallationTicketService{
  /// A ticket is a fixed prefix followed by 43 URL-safe base64 characters, the same length that
  /// NewSecret emits.
  /// </summary>
- internal static bool Valid(string ticket)=>Regex.IsMatch(ticket,"\\AMGL2\\.[A-Za-z0-9_-]{43}\\z");
+ internal static bool Valid(string ticket)=>Regex.IsMatch(ticket,"\\AALREVIK2\\.[A-Za-z0-9_-]{43}\\z");
  /// <summary>
  /// Trims before measuring, so "  Recepção  " passes as 8 characters. The limit counts UTF-16
  /// chars, not visible letters.

@@ -504,9 +504,9 @@ internal static class Program
         {
             if (code is null) return false;
             // Starting an elevated process throws Win32Exception when elevation does not happen.
-            // Error 1223 is mapped to AuthorizationCancelled and any other code to
-            // AuthorizationUnavailable. In verify mode it just returns false.
-            throw new InstallationFailure(win32.NativeErrorCode == 1223 ? InstallFailureKind.AuthorizationCancelled : InstallFailureKind.AuthorizationUnavailable);
+            // Error 1223 (the user declined) is mapped to Uac and any other code to
+            // WindowsPermission. In verify mode it just returns false.
+            throw new InstallationFailure(win32.NativeErrorCode == 1223 ? InstallFailureKind.Uac : InstallFailureKind.WindowsPermission);
         }
         finally
         {

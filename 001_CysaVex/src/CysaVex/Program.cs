@@ -24,14 +24,14 @@ public static class Program {
     /// Persisted between runs. NativePath is stored as a full path, so later SYSTEM runs resolve
     /// the same executable whatever their working directory.
     /// </summary>
-    private sealed record AgentState(string DeviceToken, int ComputerId, string RustdeskId, string NativePath);
+    internal sealed record AgentState(string DeviceToken, int ComputerId, string RustdeskId, string NativePath);
 
-    private static readonly string StatePath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "ALREVIK-ConfigurationAgent", "state.dpapi");
+    internal static readonly string StatePath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "ALREVIK-ConfigurationAgent", "state.dpapi");
     /// <summary>
     /// Redirects are not followed, so a 3xx answer fails EnsureSuccessStatusCode. The 20-second
     /// timeout applies to each request made through this shared client.
     /// </summary>
-    private static readonly HttpClient Client = new(new HttpClientHandler { AllowAutoRedirect = false }) { BaseAddress = new Uri("https://manager.example/"), Timeout = TimeSpan.FromSeconds(20) };
+    internal static readonly HttpClient Client = new(new HttpClientHandler { AllowAutoRedirect = false }) { BaseAddress = new Uri("https://manager.example/"), Timeout = TimeSpan.FromSeconds(20) };
 
     [STAThread]
     public static int Main(string[] args) {
@@ -76,7 +76,7 @@ public static class Program {
                 var bytes = JsonSerializer.SerializeToUtf8Bytes(new AgentState(document.RootElement.GetProperty("device_token").GetString()!, document.RootElement.GetProperty("computer_id").GetInt32(), id, Path.GetFullPath(nativePath)));
                 // The finally block zeroes the serialized token bytes whether or not the write
                 // succeeds.
-                try { File.WriteAllBytes(StatePath, ProtectedData.Protect(bytes, null, DataProtectionScope.LocalMachine)); } finally { CryptographicOperations.ZeroMemory(bytes); }
+                try { Directory.CreateDirectory(Path.GetDirectoryName(StatePath)!); File.WriteAllBytes(StatePath, ProtectedData.Protect(bytes, null, DataProtectionScope.LocalMachine)); } finally { CryptographicOperations.ZeroMemory(bytes); }
                 // Set only after the state is written. Closing the window any other way leaves the
                 // result at 1.
                 result = 0;

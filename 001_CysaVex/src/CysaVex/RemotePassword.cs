@@ -212,7 +212,7 @@ internal static class RemotePassword
     /// marker. One 20-second timeout covers the write, the exit and both reads; on timeout the
     /// process tree is killed and the result is false.
     /// </summary>
-    private static async Task<bool> Apply(string path, string password)
+    internal static async Task<bool> Apply(string path, string password)
     {
         ProcessStartInfo start = new(path)
         {
