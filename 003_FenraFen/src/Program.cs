@@ -225,6 +225,8 @@ internal static class Program
                         button.Tag = "existing";
                         return;
                     }
+                    // A preserved startup choice cannot be changed during the repair either.
+                    startup.IsEnabled = !preserveStartup;
                     status.Text = "O chat existente será preservado. Use um código para concluir ou reparar o gerenciamento.";
                 }
                 // Resumes a saved ticket; an empty string when none exists.
@@ -270,7 +272,7 @@ internal static class Program
             // After a completed run, the tag turns this button into a close or open-and-close
             // action.
             if (button.Tag as string == "done") { window.Close(); return; }
-            if (button.Tag as string is "done-open" or "existing") { OpenChat(); window.Close(); return; }
+            if (button.Tag as string is "done-open" or "existing") { try { OpenChat(); window.Close(); } catch { FailStage(new InstallationFailure(InstallFailureKind.ChatStart)); } return; }
 
             // Both buttons stay disabled for the whole attempt; the finally block re-enables them,
             // including on the early returns after a declined confirmation.

@@ -425,8 +425,8 @@ public sealed class ChatConversationWindow : Window
                     }
                 }
             // latestForeign and latestChatId stay 0 when no foreign item arrives, which suppresses
-            // the callbacks. One label/text pair serves both loops, and the "recent_chat" loop
-            // runs second.
+            // the callbacks. The label/text pair comes from "recent" alone, so it always matches
+            // latestForeign.
             long latestForeign = 0, latestChatId = 0;
             string newestLabel = "", newestText = "";
             foreach (var item in root.GetProperty("recent").EnumerateArray())
@@ -464,7 +464,7 @@ public sealed class ChatConversationWindow : Window
                     item.GetProperty("sender_picture").GetString(),
                     sender == "tecnico" ? "technician" : "client", id, item.GetProperty("attachment"));
                 if (id > latestChatId)
-                    (newestLabel, newestText, latestChatId) = (label, text, id);
+                    latestChatId = id;
             }
             if (latestChatId > 0) received?.Invoke(latestChatId);
             if (latestForeign > 0) incoming?.Invoke(latestForeign, newestLabel + ": " + newestText);
