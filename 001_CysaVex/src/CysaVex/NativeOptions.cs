@@ -11,7 +11,7 @@ namespace CysaVex;
 
 public sealed class NativeOptions(string path) : INativeOptions
 {
-    private string path = path; public const string ExeHash="31443BE820DA2C904A445BB90570299AB56E335B2AE1CB3118032CFA8491F67C"; public const string DllHash="C4E0A50624D010BB71DA376D74BCDDA2ABB473C84BE7C35DC15580C9A1601FCE";
+    public const string ExeHash="31443BE820DA2C904A445BB90570299AB56E335B2AE1CB3118032CFA8491F67C"; public const string DllHash="C4E0A50624D010BB71DA376D74BCDDA2ABB473C84BE7C35DC15580C9A1601FCE";
     public void Verify()
     {
         string Hash(string file)
@@ -29,8 +29,8 @@ public sealed class NativeOptions(string path) : INativeOptions
         bool readId=arguments.Length==1&&arguments[0]=="--get-id";
         // Two arguments read an option and three set one. The value of a set is checked separately
         // below.
-        bool get=arguments.Length is 2 or 3&&arguments[0]=="--option"&&ConfigurationEngine.Keys.Contains(arguments[1]);
-        if(!readId&&!get)throw new InvalidOperationException("native-failed");
+        bool option=arguments.Length is 2 or 3&&arguments[0]=="--option"&&ConfigurationEngine.Keys.Contains(arguments[1]);
+        if(!readId&&!option)throw new InvalidOperationException("native-failed");
         if(arguments.Length==3&&!ConfigurationEngine.ValidValue(arguments[1],arguments[2]))throw new InvalidOperationException("native-failed");
         // Verification comes after the argument checks and runs on every call, so the files are
         // hashed again right before each launch.
