@@ -122,7 +122,7 @@ public sealed class ChatConversationWindow : Window
         messages = new() { Margin = new(16) };
         compose = new()
         {
-            MaxLength = 2000,
+            MaxLength = PostMessageRequest.MaximumTextLength,
             AcceptsReturn = true,
             TextWrapping = TextWrapping.Wrap,
             MinHeight = 65,
@@ -205,12 +205,12 @@ public sealed class ChatConversationWindow : Window
 
         // Row 0 holds the draft chip across all three columns. Row 1 holds attach, the text box
         // and send.
-        var compose_tray = new Grid { Margin = new(16) };
-        compose_tray.RowDefinitions.Add(new() { Height = GridLength.Auto });
-        compose_tray.RowDefinitions.Add(new());
-        compose_tray.ColumnDefinitions.Add(new() { Width = GridLength.Auto });
-        compose_tray.ColumnDefinitions.Add(new());
-        compose_tray.ColumnDefinitions.Add(new() { Width = GridLength.Auto });
+        var composeTray = new Grid { Margin = new(16) };
+        composeTray.RowDefinitions.Add(new() { Height = GridLength.Auto });
+        composeTray.RowDefinitions.Add(new());
+        composeTray.ColumnDefinitions.Add(new() { Width = GridLength.Auto });
+        composeTray.ColumnDefinitions.Add(new());
+        composeTray.ColumnDefinitions.Add(new() { Width = GridLength.Auto });
         draftPanel = new()
         {
             Orientation = Orientation.Horizontal,
@@ -218,11 +218,11 @@ public sealed class ChatConversationWindow : Window
             Margin = new(0, 0, 0, 8),
         };
         Grid.SetColumnSpan(draftPanel, 3);
-        compose_tray.Children.Add(draftPanel);
-        Grid.SetRow(attach, 1); compose_tray.Children.Add(attach);
-        Grid.SetColumn(compose, 1); Grid.SetRow(compose, 1); compose_tray.Children.Add(compose);
-        Grid.SetColumn(submit, 2); Grid.SetRow(submit, 1); compose_tray.Children.Add(submit);
-        Grid.SetRow(compose_tray, 2); root.Children.Add(compose_tray);
+        composeTray.Children.Add(draftPanel);
+        Grid.SetRow(attach, 1); composeTray.Children.Add(attach);
+        Grid.SetColumn(compose, 1); Grid.SetRow(compose, 1); composeTray.Children.Add(compose);
+        Grid.SetColumn(submit, 2); Grid.SetRow(submit, 1); composeTray.Children.Add(submit);
+        Grid.SetRow(composeTray, 2); root.Children.Add(composeTray);
         Content = root;
 
         timer.Tick += async (_, _) => await Poll();
@@ -534,7 +534,7 @@ public sealed class ChatConversationWindow : Window
         if (messages.Children.Count > 500)
         {
             // Keep the transcript bounded: drop the oldest row and its pending image previews.
-            var oldest = (DependencyObject)messages.Children[0];
+            var oldest = messages.Children[0];
             imagePreviews.RemoveAll(preview => preview.Button.IsDescendantOf(oldest));
             messages.Children.RemoveAt(0);
         }

@@ -31,9 +31,9 @@ public static class ChatProfileView
         if (frame.PixelWidth<=0||frame.PixelHeight<=0||(long)frame.PixelWidth*frame.PixelHeight>25_000_000) throw new InvalidDataException();
         var wideImage=frame.PixelWidth>=frame.PixelHeight;
         input.Position=0;
-        var large=new BitmapImage();
-        large.BeginInit();large.CacheOption=BitmapCacheOption.OnLoad;if(wideImage)large.DecodePixelWidth=96;else large.DecodePixelHeight=96;large.StreamSource=input;large.EndInit();large.Freeze();
-        return large;
+        var thumbnail=new BitmapImage();
+        thumbnail.BeginInit();thumbnail.CacheOption=BitmapCacheOption.OnLoad;if(wideImage)thumbnail.DecodePixelWidth=96;else thumbnail.DecodePixelHeight=96;thumbnail.StreamSource=input;thumbnail.EndInit();thumbnail.Freeze();
+        return thumbnail;
     }
     public static FrameworkElement Avatar(string name,string? picture,double size=36)
     {
@@ -46,7 +46,7 @@ public static class ChatProfileView
         grid.Children.Add(new TextBlock{Text=initials.ToUpperInvariant(),Foreground=Brushes.White,FontSize=size/3,FontWeight=FontWeights.SemiBold,HorizontalAlignment=HorizontalAlignment.Center,VerticalAlignment=VerticalAlignment.Center});
         // A picture over 90,000 characters, or one that fails to decode, leaves the initials-only
         // avatar; a decoded photo is added last, so it covers the initials.
-        if(picture!=null)try{if(picture.Length>90_000)return grid;using var input=new MemoryStream(Convert.FromBase64String(picture));var large=Thumbnail(input);grid.Children.Add(new Ellipse{Fill=new ImageBrush(large){Stretch=Stretch.UniformToFill}});}catch{}
+        if(picture!=null)try{if(picture.Length>90_000)return grid;using var input=new MemoryStream(Convert.FromBase64String(picture));var thumbnail=Thumbnail(input);grid.Children.Add(new Ellipse{Fill=new ImageBrush(thumbnail){Stretch=Stretch.UniformToFill}});}catch{}
         return grid;
     }
     public static async Task Edit(System.Windows.Window owner,string route,string name,Func<HttpMethod,string,object?,Task<JsonDocument>> send)
